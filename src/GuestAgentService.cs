@@ -53,7 +53,15 @@ namespace Galrivia.GalriviaVps.GuestAgent
                 //It is prefered to send it along each time to ensure it is never missed
                 var macAddress = MacAddressService.GetMacAddress();
 
-                SendStatsPacketToStatisticsHost(memoryUsageInBytes, diskUsageInMegaBytes, macAddress);
+                try
+                {
+                    SendStatsPacketToStatisticsHost(memoryUsageInBytes, diskUsageInMegaBytes, macAddress);
+                }
+                catch (SocketException e)
+                {
+                    // A failed lookup or send is retried at the next wakeup.
+                    _logger.Error("Could not send usage information", e);
+                }
                 //We essentially want to schedule this every 5 minutes; but to prevent all 100000 VPS's checking in at once
                 //Only every 5 minutes, we we use a randomized delay of upto 4 minutes.
                 //Drift will hopefully occur naturally
@@ -83,8 +91,7 @@ namespace Galrivia.GalriviaVps.GuestAgent
 
             using (var client = new UdpClient())
             {
-                // A fresh UdpClient per send; no reply is awaited, so delivery is not confirmed,
-                // and a send exception ends the thread.
+                // A fresh UdpClient per send; no reply is awaited, so delivery is not confirmed.
                 client.Send(memUsage, memUsage.Length, GetStatisticsHost(), RemotePort);
             }
 
@@ -95,16 +102,16 @@ namespace Galrivia.GalriviaVps.GuestAgent
 
         /// <summary>
         /// Read once and cached; an empty or missing address.cfg falls back to the default. The
-        /// relative path resolves against the current directory, not necessarily the executable's
-        /// folder.
+        /// file is read from the executable's folder, whatever the current directory is.
         /// </summary>
         private String GetStatisticsHost()
         {
             if (_statisticsHost == null)
             {
-                if (File.Exists("address.cfg"))
+                var path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "address.cfg");
+                if (File.Exists(path))
                 {
-                    _statisticsHost = File.ReadAllText("address.cfg").Trim();
+                    _statisticsHost = File.ReadAllText(path).Trim();
                 }
                 if (string.IsNullOrEmpty(_statisticsHost))
                 {
