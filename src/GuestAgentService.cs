@@ -86,13 +86,13 @@ namespace Galrivia.GalriviaVps.GuestAgent
         {
             // Payload is ASCII "memoryBytes diskMB mac", space separated; an empty MAC leaves a
             // trailing space.
-            var memUsage = Encoding.ASCII.GetBytes(
+            var payload = Encoding.ASCII.GetBytes(
                 Convert.ToString(memoryUsageInBytes) + " " + Convert.ToString(diskUsageInMegaBytes) + " " + macAddress);
 
             using (var client = new UdpClient())
             {
                 // A fresh UdpClient per send; no reply is awaited, so delivery is not confirmed.
-                client.Send(memUsage, memUsage.Length, GetStatisticsHost(), RemotePort);
+                client.Send(payload, payload.Length, GetStatisticsHost(), RemotePort);
             }
 
             _logger.Debug(string.Format("Sent usage information '{0} {1} {2}' to {3}:{4}", 
